@@ -1,0 +1,9 @@
+namespace ElteTo.Model
+{
+    public class MessageFollow
+    {
+        public MessageFollow()
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ElteTo.Model
+{
+    public enum MessageFolderType
+    {
+        unknown,
+        root,
+    }
+}

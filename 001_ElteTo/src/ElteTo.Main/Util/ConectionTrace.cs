@@ -1,0 +1,11 @@
+namespace ElteTo.Util
+{
+    public enum ConectionTraceLevel
+    {
+        Off,
+        Error,
+        Warning,
+        Info,
+        Verbose
+    }
+}

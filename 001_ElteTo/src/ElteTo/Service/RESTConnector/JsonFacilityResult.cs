@@ -1,0 +1,20 @@
+namespace ElteTo.Service.RESTConnector
+{
+    public class JsonFacilityResult : JsonResultBase
+    {
+        private ElteTo.Model.Facility[] _rows;
+
+        public ElteTo.Model.Facility[] rows
+        {
+            get { return _rows; }
+            set { _rows = value; }
+        }
+
+        private object _next;
+        public object next
+        {
+            get { return _next; }
+            set { _next = value; }
+        }
+    }
+}

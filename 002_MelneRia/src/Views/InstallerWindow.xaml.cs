@@ -1,0 +1,7 @@
+namespace MelneRia.Views {
+    public partial class InstallerWindow : System.Windows.Window {
+        public InstallerWindow() {
+            InitializeComponent();
+        }
+    }
+}
