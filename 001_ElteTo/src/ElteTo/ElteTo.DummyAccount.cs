@@ -2,7 +2,6 @@ using System;
 
 using ElteTo.Model;
 using ElteTo.Service;
-using ElteTo.Network;
 
 namespace ElteTo.Model
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using ElteTo.Utility;
-using ElteTo.Network;
 using ElteTo.Service;
 using ElteTo.Model;
 using ElteTo.Service.RESTConnector;

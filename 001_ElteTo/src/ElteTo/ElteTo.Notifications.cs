@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 
-using ElteTo.Utility;
-using ElteTo.Network;
 using ElteTo.Service;
 
 namespace ElteTo.Model

@@ -1,7 +1,7 @@
 using ElteTo.Extension;
 using ElteTo.Model;
 using ElteTo.Util;
-using ElteTo.Util.Transport.SimpleHttpClient;
+using static ElteTo.Service.ElteTo;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -145,7 +145,8 @@ namespace ElteTo.Service.SOAPConnector
 
 		public async Task<List<ScheduleEvent>> RequestSchedule(DateTime from, DateTime to, string id)
 		{
-			List<XElement> element = await this.RequestScheduleElement(DateTime.Now.Date, DateTime.Now.Date.AddDays(7));
+			requestedRange = new DateRange(from, to);
+			List<XElement> element = await this.RequestScheduleElement(from, to, id);
 
 			return ParseToScheduleEvent(element).ToList();
 		}
@@ -378,7 +379,7 @@ namespace ElteTo.Service.SOAPConnector
 			List<ScheduleEvent> addItems = await this.RequestGetEventsById(requestStateVersionLookup[VersionOperation.Add]
 				.Concat(requestStateVersionLookup[VersionOperation.Modify]));
 
-			ScheduleEvent[] deleteEvents = existItems
+			ScheduleEvent[] deleteEvents = (existItems ?? Enumerable.Empty<ScheduleEvent>())
 				.Where(s => requestStateVersionLookup[VersionOperation.Remove].Any(k => k == s.ItemID))
 				.ToArray();
 

@@ -26,7 +26,7 @@ namespace ElteTo.Model
 
         public static string GetUrlPattern(this ObtaviaServiceTypes service)
         {
-            return Resources.ResourceManager.GetString("PATTERN_" + Enum.GetName(typeof(ObtaviaServiceTypes), service));
+            return Resources.ResourceManager.GetString("ServerUrlPattern" + Enum.GetName(typeof(ObtaviaServiceTypes), service));
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace ElteTo.Model
         /// </summary>
         public static string GetServiceName(this ObtaviaServiceTypes service)
         {
-            return Resources.ResourceManager.GetString("ROOT_" + Enum.GetName(typeof(ObtaviaServiceTypes), service), Resources.Culture);
+            return Resources.ResourceManager.GetString("SettingsDlgServers" + Enum.GetName(typeof(ObtaviaServiceTypes), service), Resources.Culture);
         }
 
 
@@ -94,7 +94,7 @@ namespace ElteTo.Model
 
         public static string GetDotComHost(string url)
         {
-            return GetGroupValOfAddress(Resources.ResourceManager.GetString("PATTERN_COM"), url, "SERVER_HOST");
+            return GetGroupValOfAddress(Resources.ResourceManager.GetString("ServerUrlPatternDotCom"), url, "SERVER_HOST");
         }
 
     }

@@ -1,12 +1,7 @@
 using System;
 
 using ElteTo.Model;
-using ElteTo.Network;
-using ElteTo.Parser;
 using ElteTo.Service;
-using ElteTo.Utility;
-using ElteTo.ViewModel;
-using ElteTo.Setting;
 
 #if WINDOWS_PHONE
 using System.Windows;

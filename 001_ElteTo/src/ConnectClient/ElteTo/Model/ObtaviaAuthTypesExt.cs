@@ -18,7 +18,7 @@ namespace ElteTo.Model
         public static string GetAuthName(this ObtaviaAuthTypes authType)
         {
             return ElteTo.Properties.Resources.ResourceManager.GetString(
-                "AUTH_TYPES_" + Enum.GetName(typeof(ObtaviaAuthTypes), authType),
+                "SettingsDlgAuthType" + Enum.GetName(typeof(ObtaviaAuthTypes), authType),
                 ElteTo.Properties.Resources.Culture);
         }
 

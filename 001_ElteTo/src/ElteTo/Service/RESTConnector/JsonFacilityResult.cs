@@ -2,9 +2,9 @@ namespace ElteTo.Service.RESTConnector
 {
     public class JsonFacilityResult : JsonResultBase
     {
-        private ElteTo.Model.Facility[] _rows;
+        private Model.Facility[] _rows;
 
-        public ElteTo.Model.Facility[] rows
+        public Model.Facility[] rows
         {
             get { return _rows; }
             set { _rows = value; }

@@ -29,7 +29,7 @@ namespace ElteTo.Service.RESTConnector
         public async Task<ILookup<VersionOperation, NotificationItem>> RequestNotification(DateTime from, DateTime to,
             IEnumerable<NotificationItem> existItems = null)
         {
-            var param = new cf<string, string>(from.ToISO8601String(), to.ToISO8601String());
+            var param = new Parameter<string>(from.ToISO8601String(), to.ToISO8601String());
             var resultString = String.Empty;
 
             try

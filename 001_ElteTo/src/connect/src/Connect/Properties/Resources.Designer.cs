@@ -47,6 +47,24 @@ namespace ElteTo.Properties {
             }
         }
         
+        public static string DateTime_InvalidFormat {
+            get {
+                return ResourceManager.GetString("DateTime_InvalidFormat", resourceCulture);
+            }
+        }
+        
+        public static string Garoon39_ApiEndpoint {
+            get {
+                return ResourceManager.GetString("Garoon39_ApiEndpoint", resourceCulture);
+            }
+        }
+        
+        public static string GaroonCloud_ApiEndpoint {
+            get {
+                return ResourceManager.GetString("GaroonCloud_ApiEndpoint", resourceCulture);
+            }
+        }
+        
         public static string LangSetNameEnUs {
             get {
                 return ResourceManager.GetString("LangSetNameEnUs", resourceCulture);
@@ -95,9 +113,27 @@ namespace ElteTo.Properties {
             }
         }
         
+        public static string MessageNotificationConfirmFailed {
+            get {
+                return ResourceManager.GetString("MessageNotificationConfirmFailed", resourceCulture);
+            }
+        }
+        
         public static string MessageNotificationDecodeFailed {
             get {
                 return ResourceManager.GetString("MessageNotificationDecodeFailed", resourceCulture);
+            }
+        }
+        
+        public static string MessageNotificationRequestProxyFailed {
+            get {
+                return ResourceManager.GetString("MessageNotificationRequestProxyFailed", resourceCulture);
+            }
+        }
+        
+        public static string MessageNotificationRequestVersionFailed {
+            get {
+                return ResourceManager.GetString("MessageNotificationRequestVersionFailed", resourceCulture);
             }
         }
         
@@ -116,6 +152,12 @@ namespace ElteTo.Properties {
         public static string MessageSpecifiedAPINotSupported {
             get {
                 return ResourceManager.GetString("MessageSpecifiedAPINotSupported", resourceCulture);
+            }
+        }
+        
+        public static string Office91_ApiEndpoint {
+            get {
+                return ResourceManager.GetString("Office91_ApiEndpoint", resourceCulture);
             }
         }
         
@@ -272,6 +314,42 @@ namespace ElteTo.Properties {
         public static string SettingsDlgServersUnknown {
             get {
                 return ResourceManager.GetString("SettingsDlgServersUnknown", resourceCulture);
+            }
+        }
+        
+        public static string SoapRequestTemplate {
+            get {
+                return ResourceManager.GetString("SoapRequestTemplate", resourceCulture);
+            }
+        }
+        
+        public static string UrlFacilityDecodePath {
+            get {
+                return ResourceManager.GetString("UrlFacilityDecodePath", resourceCulture);
+            }
+        }
+        
+        public static string UrlFacilityPath {
+            get {
+                return ResourceManager.GetString("UrlFacilityPath", resourceCulture);
+            }
+        }
+        
+        public static string UrlScheduleDecodeDetailPath {
+            get {
+                return ResourceManager.GetString("UrlScheduleDecodeDetailPath", resourceCulture);
+            }
+        }
+        
+        public static string UrlScheduleDecodePath {
+            get {
+                return ResourceManager.GetString("UrlScheduleDecodePath", resourceCulture);
+            }
+        }
+        
+        public static string UrlSchedulePath {
+            get {
+                return ResourceManager.GetString("UrlSchedulePath", resourceCulture);
             }
         }
     }

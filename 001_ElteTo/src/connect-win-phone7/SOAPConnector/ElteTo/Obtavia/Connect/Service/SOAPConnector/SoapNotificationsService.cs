@@ -10,7 +10,6 @@ using ElteTo.Util;
 using ElteTo.Extension;
 using ElteTo.Properties;
 
-using ElteTo.ROS;
 
 namespace ElteTo.Service.SOAPConnector {
     public class SoapNotificationsService {
@@ -37,7 +36,7 @@ namespace ElteTo.Service.SOAPConnector {
                                                             new XAttribute("iid", item.ItemID))));
 
                 //レスポンスをXMLで取得
-                var response = await Connector.Query("notification", "RequestVersion", items);
+                var response = await Connector.Exec("notification", "RequestVersion", items, Connector.UserAgent);
 
                 if (response.Succeeded)
                     //返答をリストで取得し渡す
@@ -64,7 +63,7 @@ namespace ElteTo.Service.SOAPConnector {
                                              new XAttribute("iid", i.ItemID)));
 
                 //レスポンスをXMLで取得
-                var response = await Connector.Query("notification", "RequestProxy", iElm);
+                var response = await Connector.Exec("notification", "RequestProxy", iElm, Connector.UserAgent);
 
                 if (response.Succeeded)
                     return response.Result.Descendants("proxy_item").ToList();
@@ -126,7 +125,7 @@ namespace ElteTo.Service.SOAPConnector {
                                           new XAttribute("iid", i.ItemID)));
 
                 //レスポンスをXMLで取得
-                var response = await Connector.Query("notification", "ConfirmProxy", iElm);
+                var response = await Connector.Exec("notification", "ConfirmProxy", iElm, Connector.UserAgent);
 
                 if (!response.Succeeded)
                     ElteTo.ReportError(Connector, ObtaviaException.ERROR_NOTIFICATION_CONFIRM.GetHashCode().ToString(),

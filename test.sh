@@ -1,0 +1,5 @@
+#!/usr/bin/env bash
+# Builds every project and runs every test.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet test 001_ElteTo/tests/ElteTo.Tests
