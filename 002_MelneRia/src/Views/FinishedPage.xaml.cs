@@ -1,0 +1,7 @@
+namespace MelneRia.Views {
+    public partial class FinishedPage : System.Windows.Controls.Page {
+        public FinishedPage() {
+            InitializeComponent();
+        }
+    }
+}

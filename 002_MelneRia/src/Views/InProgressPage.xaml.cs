@@ -1,0 +1,7 @@
+namespace MelneRia.Views {
+    public partial class InProgressPage : System.Windows.Controls.Page {
+        public InProgressPage() {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace MelneRia.Views {
+    public partial class WelcomePage : System.Windows.Controls.Page {
+        public WelcomePage() {
+            InitializeComponent();
+        }
+    }
+}
