@@ -57,504 +57,336 @@ namespace MelneRia {
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Apply begin: result {0}.
-        /// </summary>
         internal static string BitText_ApplyBegin {
             get {
                 return ResourceManager.GetString("BitText_ApplyBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Apply complete: result {0}, status {1}, restart {2}.
-        /// </summary>
         internal static string BitText_ApplyComplete {
             get {
                 return ResourceManager.GetString("BitText_ApplyComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Apply phase count.
-        /// </summary>
         internal static string BitText_ApplyPhaseCount {
             get {
                 return ResourceManager.GetString("BitText_ApplyPhaseCount", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Cache acquire complete.
-        /// </summary>
         internal static string BitText_CacheAcquireComplete {
             get {
                 return ResourceManager.GetString("BitText_CacheAcquireComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Cache acquire progress.
-        /// </summary>
         internal static string BitText_CacheAcquireProgress {
             get {
                 return ResourceManager.GetString("BitText_CacheAcquireProgress", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Cache acquire begin.
-        /// </summary>
         internal static string BitText_CacheAquireBegin {
             get {
                 return ResourceManager.GetString("BitText_CacheAquireBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Cache begin.
-        /// </summary>
         internal static string BitText_CacheBegin {
             get {
                 return ResourceManager.GetString("BitText_CacheBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Cache complete.
-        /// </summary>
         internal static string BitText_CacheComplete {
             get {
                 return ResourceManager.GetString("BitText_CacheComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Cache package begin.
-        /// </summary>
         internal static string BitText_CachePackageBegin {
             get {
                 return ResourceManager.GetString("BitText_CachePackageBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Cache package complete.
-        /// </summary>
         internal static string BitText_CachePackageComplete {
             get {
                 return ResourceManager.GetString("BitText_CachePackageComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Cache verify begin.
-        /// </summary>
         internal static string BitText_CacheVerifyBegin {
             get {
                 return ResourceManager.GetString("BitText_CacheVerifyBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Cache verify complete.
-        /// </summary>
         internal static string BitText_CacheVerifyComplete {
             get {
                 return ResourceManager.GetString("BitText_CacheVerifyComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect begin.
-        /// </summary>
         internal static string BitText_DetectBegin {
             get {
                 return ResourceManager.GetString("BitText_DetectBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect compatible package: {0}, compatible package {1}, result {2}.
-        /// </summary>
         internal static string BitText_DetectCompatiblePackage {
             get {
                 return ResourceManager.GetString("BitText_DetectCompatiblePackage", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect complete: status {0}.
-        /// </summary>
         internal static string BitText_DetectComplete {
             get {
                 return ResourceManager.GetString("BitText_DetectComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect forward compatible bundle: {0}, tag {1}, per machine {2}, relation {3}, version {4}, result {5}.
-        /// </summary>
         internal static string BitText_DetectForwardCompatibleBundle {
             get {
                 return ResourceManager.GetString("BitText_DetectForwardCompatibleBundle", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect MSI feature: package {0}, feature {1}.
-        /// </summary>
         internal static string BitText_DetectMsiFeature {
             get {
                 return ResourceManager.GetString("BitText_DetectMsiFeature", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect package begin.
-        /// </summary>
         internal static string BitText_DetectPackageBegin {
             get {
                 return ResourceManager.GetString("BitText_DetectPackageBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect package complete: {0}, state {1}, status {2}.
-        /// </summary>
         internal static string BitText_DetectPackageComplete {
             get {
                 return ResourceManager.GetString("BitText_DetectPackageComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect prior bundle: {0}, result {1}.
-        /// </summary>
         internal static string BitText_DetectPriorBundle {
             get {
                 return ResourceManager.GetString("BitText_DetectPriorBundle", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect related bundle: tag {0}, product code {1}, operation {2}, per machine {3}, relation {4}, version {5}, result {6}.
-        /// </summary>
         internal static string BitText_DetectRelatedBundle {
             get {
                 return ResourceManager.GetString("BitText_DetectRelatedBundle", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect related MSI package: {0}, product code {1}, operation {2}, per machine {3}, version {4}, result {5}.
-        /// </summary>
         internal static string BitText_DetectRelatedMsiPackage {
             get {
                 return ResourceManager.GetString("BitText_DetectRelatedMsiPackage", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect target MSI package: {0}, product code {1}, state {2}, result {3}.
-        /// </summary>
         internal static string BitText_DetectTargetMsiPackage {
             get {
                 return ResourceManager.GetString("BitText_DetectTargetMsiPackage", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect update: {0}, version {1}, content type {2}, content {3}, summary {4}, size {5}, location {6}, result {7}.
-        /// </summary>
         internal static string BitText_DetectUpdate {
             get {
                 return ResourceManager.GetString("BitText_DetectUpdate", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect update begin.
-        /// </summary>
         internal static string BitText_DetectUpdateBegin {
             get {
                 return ResourceManager.GetString("BitText_DetectUpdateBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Detect update complete: status {0}, location {1}.
-        /// </summary>
         internal static string BitText_DetectUpdateComplete {
             get {
                 return ResourceManager.GetString("BitText_DetectUpdateComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Elevate.
-        /// </summary>
         internal static string BitText_Elevate {
             get {
                 return ResourceManager.GetString("BitText_Elevate", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Error.
-        /// </summary>
         internal static string BitText_Error {
             get {
                 return ResourceManager.GetString("BitText_Error", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Execute begin: {0} packages, result {1}.
-        /// </summary>
         internal static string BitText_ExecuteBegin {
             get {
                 return ResourceManager.GetString("BitText_ExecuteBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Execute complete: status {0}.
-        /// </summary>
         internal static string BitText_ExecuteComplete {
             get {
                 return ResourceManager.GetString("BitText_ExecuteComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Execute files in use.
-        /// </summary>
         internal static string BitText_ExecuteFilesInUse {
             get {
                 return ResourceManager.GetString("BitText_ExecuteFilesInUse", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Execute MSI message: {0}, type {1}, result {2}, package {3}, data {4}, display {5}.
-        /// </summary>
         internal static string BitText_ExecuteMsiMessage {
             get {
                 return ResourceManager.GetString("BitText_ExecuteMsiMessage", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Execute package begin.
-        /// </summary>
         internal static string BitText_ExecutePackageBegin {
             get {
                 return ResourceManager.GetString("BitText_ExecutePackageBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Execute package complete: {0}, result {1}, status {2}.
-        /// </summary>
         internal static string BitText_ExecutePackageComplete {
             get {
                 return ResourceManager.GetString("BitText_ExecutePackageComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Execute patch target.
-        /// </summary>
         internal static string BitText_ExecutePatchTarget {
             get {
                 return ResourceManager.GetString("BitText_ExecutePatchTarget", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Execute progress: {0} {1}%, overall {2}%.
-        /// </summary>
         internal static string BitText_ExecuteProgress {
             get {
                 return ResourceManager.GetString("BitText_ExecuteProgress", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Launch approved exe begin.
-        /// </summary>
         internal static string BitText_LaunchApprovedExeBegin {
             get {
                 return ResourceManager.GetString("BitText_LaunchApprovedExeBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Launch approved exe complete.
-        /// </summary>
         internal static string BitText_LaunchApprovedExeComplete {
             get {
                 return ResourceManager.GetString("BitText_LaunchApprovedExeComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Plan begin.
-        /// </summary>
         internal static string BitText_PlanBegin {
             get {
                 return ResourceManager.GetString("BitText_PlanBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Plan compatible package.
-        /// </summary>
         internal static string BitText_PlanCompatiblePackage {
             get {
                 return ResourceManager.GetString("BitText_PlanCompatiblePackage", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Plan complete.
-        /// </summary>
         internal static string BitText_PlanComplete {
             get {
                 return ResourceManager.GetString("BitText_PlanComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Plan MSI feature.
-        /// </summary>
         internal static string BitText_PlanMsiFeature {
             get {
                 return ResourceManager.GetString("BitText_PlanMsiFeature", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Plan package begin: {0} ({1}), result {2}.
-        /// </summary>
         internal static string BitText_PlanPackageBegin {
             get {
                 return ResourceManager.GetString("BitText_PlanPackageBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Plan package complete: {0}, execute {1}, requested {2}, rollback {3}, state {4}, status {5}.
-        /// </summary>
         internal static string BitText_PlanPackageComplete {
             get {
                 return ResourceManager.GetString("BitText_PlanPackageComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Plan related bundle.
-        /// </summary>
         internal static string BitText_PlanRelatedBundle {
             get {
                 return ResourceManager.GetString("BitText_PlanRelatedBundle", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Plan target MSI package.
-        /// </summary>
         internal static string BitText_PlanTargetMsiPackage {
             get {
                 return ResourceManager.GetString("BitText_PlanTargetMsiPackage", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Progress: result {0}, {1}%, overall {2}%.
-        /// </summary>
         internal static string BitText_Progress {
             get {
                 return ResourceManager.GetString("BitText_Progress", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Register begin: result {0}.
-        /// </summary>
         internal static string BitText_RegisterBegin {
             get {
                 return ResourceManager.GetString("BitText_RegisterBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Register complete: status {0}.
-        /// </summary>
         internal static string BitText_RegisterComplete {
             get {
                 return ResourceManager.GetString("BitText_RegisterComplete", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Resolve source: payload {0}, package or container {1}, local {2}, download {3}, result {4}.
-        /// </summary>
         internal static string BitText_ResolveSource {
             get {
                 return ResourceManager.GetString("BitText_ResolveSource", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Restart required.
-        /// </summary>
         internal static string BitText_RestartRequired {
             get {
                 return ResourceManager.GetString("BitText_RestartRequired", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Shutdown.
-        /// </summary>
         internal static string BitText_Shutdown {
             get {
                 return ResourceManager.GetString("BitText_Shutdown", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Startup.
-        /// </summary>
         internal static string BitText_Startup {
             get {
                 return ResourceManager.GetString("BitText_Startup", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to System shutdown.
-        /// </summary>
         internal static string BitText_SystemShutdown {
             get {
                 return ResourceManager.GetString("BitText_SystemShutdown", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Unregister begin.
-        /// </summary>
         internal static string BitText_UnregisterBegin {
             get {
                 return ResourceManager.GetString("BitText_UnregisterBegin", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to Unregister complete: status {0}.
-        /// </summary>
         internal static string BitText_UnregisterComplete {
             get {
                 return ResourceManager.GetString("BitText_UnregisterComplete", resourceCulture);

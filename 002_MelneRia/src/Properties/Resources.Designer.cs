@@ -57,45 +57,30 @@ namespace MelneRia.Properties {
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to ダウングレード.
-        /// </summary>
         internal static string Downgrade {
             get {
                 return ResourceManager.GetString("Downgrade", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to インストール.
-        /// </summary>
         internal static string Install {
             get {
                 return ResourceManager.GetString("Install", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to 修復.
-        /// </summary>
         internal static string Repair {
             get {
                 return ResourceManager.GetString("Repair", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to アンインストール.
-        /// </summary>
         internal static string Uninstall {
             get {
                 return ResourceManager.GetString("Uninstall", resourceCulture);
             }
         }
         
-        /// <summary>
-        ///   Looks up a localized string similar to アップグレード.
-        /// </summary>
         internal static string Upgrade {
             get {
                 return ResourceManager.GetString("Upgrade", resourceCulture);
