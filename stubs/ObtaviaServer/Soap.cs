@@ -76,7 +76,7 @@ namespace ObtaviaServer
 
         static XElement Local(XElement parent, string name) => parent.Elements().FirstOrDefault(e => e.Name.LocalName == name);
 
-        static DateTime Date(XAttribute attribute) => Date(JsonValue.Create(attribute.Value));
+        static DateTime Date(XAttribute attribute) => Date(attribute.Value);
 
         static (int, string, string) Answer(int status, XElement content) =>
             (status, "text/xml", new XDeclaration("1.0", "utf-8", null) +

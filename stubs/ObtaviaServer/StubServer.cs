@@ -97,7 +97,9 @@ namespace ObtaviaServer
             data["users"].AsArray().Select(u => u.AsObject())
                 .FirstOrDefault(u => (string)u["login"] == login && (string)u["password"] == password);
 
-        static DateTime Date(JsonNode node) => DateTime.Parse((string)node, CultureInfo.InvariantCulture);
+        static DateTime Date(JsonNode node) => Date((string)node);
+
+        static DateTime Date(string text) => DateTime.Parse(text, CultureInfo.InvariantCulture);
 
         static string Text(JsonNode node) => node == null ? "" : node.ToString();
 
