@@ -57,7 +57,7 @@ return 0;
 
 static void PrintSchedule(ILookup<VersionOperation, ScheduleEvent> items)
 {
-    foreach (var e in items?.SelectMany(g => g) ?? Enumerable.Empty<ScheduleEvent>())
+    foreach (var e in (items?.SelectMany(g => g) ?? Enumerable.Empty<ScheduleEvent>()).Where(e => e.IsVisible))
     {
         var facilities = string.Join(", ", e.Facilities.Select(f => f.name));
         Console.WriteLine($"  {e.Operation,-6} {e.Start:yyyy-MM-dd HH:mm} - {e.End:yyyy-MM-dd HH:mm} {e.Title} {facilities}".TrimEnd());

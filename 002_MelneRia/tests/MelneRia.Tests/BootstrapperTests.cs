@@ -73,14 +73,10 @@ namespace MelneRia.Tests
         public void SilentInstallRunsFromDetectToItsResultAndKeepsTheArguments()
         {
             var burn = Burn.Load(Display.None, LaunchAction.Install,
-                "/log install.log URL=https://obtavia.example/login \"Obtavia_NewDesktop_Shared_2Updater=C:/Program Files/updater.exe\" Quiet=yes");
+                "/log install.log URL=https://obtavia.example/login \"Obtavia_NewDesktop_Shared_2Updater=C:/Program Files/updater.exe\" Quiet=yes", startup: true);
 
-            burn.Detect(PackageState.Absent);
-            Assert.Equal(new[] { "Plan Install" }, burn.Calls);
-            burn.PlanAndApply(0);
-
-            Assert.Equal(new[] { "Plan Install", "Apply" }, burn.Calls);
-            Assert.Equal((InstallMode.Install, 0, true), (burn.Mode, burn.Result, burn.DispatcherShutDown));
+            Assert.True(burn.WaitForQuit(TimeSpan.FromSeconds(30)));
+            Assert.Equal(new[] { "Detect", "Plan Install", "Apply", "Quit 0" }, burn.Calls);
             Assert.Equal("https://obtavia.example/login", burn.Variable("URL"));
             Assert.Equal("C:/Program Files/updater.exe", burn.Variable("Obtavia_NewDesktop_Shared_2Updater"));
             Assert.Null(burn.Variable("Quiet"));

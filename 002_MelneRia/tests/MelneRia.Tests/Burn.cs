@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using System.Windows.Threading;
 using MelneRia.Models;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -20,20 +21,22 @@ namespace MelneRia.Tests
         public const string Package = "ObtaviaDesktop2";
         readonly List<string> calls = new List<string>();
         readonly Dictionary<string, string> variables = new Dictionary<string, string>();
+        readonly ManualResetEventSlim quit = new ManualResetEventSlim();
         InstallManager manager;
         IBootstrapperApplication ba;
+        bool started;
 
-        public static Burn Load(Display display, LaunchAction action, string commandLine = "")
+        public static Burn Load(Display display, LaunchAction action, string commandLine = "", bool startup = false)
         {
             // the BA's folder (CodeBase: where the tests were built, even when the runner shadow-copies them)
             var dir = Path.GetDirectoryName(new Uri(typeof(Burn).Assembly.CodeBase).LocalPath);
             var domain = AppDomain.CreateDomain("Burn", null, new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, "BootstrapperCore.config") });
             var burn = (Burn)domain.CreateInstanceAndUnwrap(typeof(Burn).Assembly.FullName, typeof(Burn).FullName);
-            burn.Start(display, action, commandLine);
+            burn.Start(display, action, commandLine, startup);
             return burn;
         }
 
-        public void Start(Display display, LaunchAction action, string commandLine)
+        public void Start(Display display, LaunchAction action, string commandLine, bool startup)
         {
             // Burn fills the command natively
             object boxed = new Command();
@@ -41,6 +44,12 @@ namespace MelneRia.Tests
                 typeof(Command).GetField(field.Item1, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(boxed, field.Item2);
             var command = (Command)boxed;
             ba = new BootstrapperApplicationFactory().Create(this, ref command);
+            if (started = startup)
+            {
+                // as Burn does: the BA runs Run() on its own UI thread, and the engine's calls are answered
+                ba.OnStartup();
+                return;
+            }
 
             // what Run() does before it detects and runs the dispatcher
             BootstrapperApp.Dispatcher = Dispatcher.CurrentDispatcher;
@@ -62,11 +71,21 @@ namespace MelneRia.Tests
 
         public void PlanAndApply(int status)
         {
+            PlanPhase();
+            ApplyPhase(status);
+        }
+
+        void PlanPhase()
+        {
             var requested = RequestState.Present;
             ba.OnPlanBegin(1);
             ba.OnPlanPackageBegin(Package, ref requested);
             ba.OnPlanPackageComplete(Package, 0, PackageState.Absent, requested, ActionState.Install, ActionState.Uninstall);
             ba.OnPlanComplete(0);
+        }
+
+        void ApplyPhase(int status)
+        {
             ba.OnApplyBegin();
             ba.OnExecuteBegin(1);
             ba.OnExecutePackageBegin(Package, true);
@@ -82,12 +101,19 @@ namespace MelneRia.Tests
         public Result ResolveSource(string local, string download) => ba.OnResolveSource(Package, "payload", local, download);
         #endregion
 
+        // answers an engine call from a thread of Burn's own, once the BA was started
+        void Answer(Action callbacks)
+        {
+            if (started)
+                new Thread(() => callbacks()).Start();
+        }
+
+        public bool WaitForQuit(TimeSpan limit) => quit.Wait(limit);
         public string[] Calls => calls.ToArray();
         public string Variable(string name) => variables.TryGetValue(name, out var value) ? value : null;
         public InstallMode Mode => manager.Mode;
         public int Result => manager.Result;
         public void Cancel() => manager.IsCancelled = true;
-        public bool DispatcherShutDown => BootstrapperApp.Dispatcher.HasShutdownStarted;
 
         static RegistryKey Hive(string hive) => hive == "HKLM" ? Registry.LocalMachine : Registry.CurrentUser;
 
@@ -127,11 +153,17 @@ namespace MelneRia.Tests
         public void SetVariableString(string wzVariable, IntPtr wzValue) => variables[wzVariable] = Marshal.PtrToStringUni(wzValue);
         public void SetVariableVersion(string wzVariable, long qwValue) { }
         public void CloseSplashScreen() { }
-        public void Detect(IntPtr hwndParent) => calls.Add("Detect");
-        public void Plan(LaunchAction action) => calls.Add("Plan " + action);
+        public void Detect(IntPtr hwndParent) { calls.Add("Detect"); Answer(() => Detect(PackageState.Absent)); }
+        public void Plan(LaunchAction action) { calls.Add("Plan " + action); Answer(PlanPhase); }
         public int Elevate(IntPtr hwndParent) => 0;
-        public void Apply(IntPtr hwndParent) => calls.Add("Apply");
-        public void Quit(int dwExitCode) => calls.Add("Quit " + dwExitCode);
+        public void Apply(IntPtr hwndParent)
+        {
+            calls.Add("Apply");
+            // Mono's Dispatcher sees InvokeShutdown only when its queue wakes
+            Answer(() => { ApplyPhase(0); BootstrapperApp.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { })); });
+        }
+
+        public void Quit(int dwExitCode) { calls.Add("Quit " + dwExitCode); quit.Set(); }
         public void LaunchApprovedExe(IntPtr hwndParent, string wzApprovedExeForElevationId, string wzArguments, int dwWaitForInputIdleTimeout) { }
         #endregion
     }

@@ -298,15 +298,6 @@ namespace ElteTo.Service.RESTConnector
         {
             return ScheduleService.RequestSchedule(from, to, LoginUserID, existItems);
         }
-
-        /// <summary>
-        /// 施設情報のリクエスト
-        /// </summary>
-        async public Task<IEnumerable<Facility>> RequestFacilitiesDetail()
-        {
-            // この実装では、施設の一覧は取得しない
-            return Enumerable.Empty<Facility>();
-        }
         #endregion
 
         /// <summary>
