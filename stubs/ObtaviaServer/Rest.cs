@@ -42,10 +42,7 @@ namespace ObtaviaServer
                             : new JsonNode[] { new JsonObject { ["name"] = g.Key, ["items"] = new JsonArray(g.Select(n => n.Item.DeepClone()).ToArray()) } }).ToArray());
                     break;
                 case "mailReadJson":
-                    var id = Text(args["id"]);
-                    var mails = Notifications(data).Where(n => n.Module == "mail" && Regex.IsMatch(Text(n.Item["url"]), "message/" + Regex.Escape(id) + "(\\D|$)")).ToList();
-                    mails.ForEach(n => readKeys.Add(n.Key));
-                    result["success"] = mails.Count > 0;
+                    result["success"] = ReadMail(data, Text(args["id"]));
                     break;
                 case "mailReceiveJson":
                     foreach (var mail in data["mails"].AsArray())

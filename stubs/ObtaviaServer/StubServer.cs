@@ -55,10 +55,15 @@ namespace ObtaviaServer
                 {
                     var soap = Regex.Match(path, "^/api/(office91|garoon39|garooncloud)/([A-Za-z]+)$");
                     var rest = Regex.Match(path, "^/[og]/rest/([A-Za-z]+)$");
+                    var mail = Regex.Match(path, "/mail/api/mail/message(\\d+)$");
                     if (soap.Success && context.Request.HttpMethod == "POST")
                         answer = Soap(data, soap.Groups[2].Value, body);
                     else if (rest.Success && context.Request.HttpMethod == "POST")
                         answer = Rest(data, rest.Groups[1].Value, body, context.Request.Headers["X-Obtavia-Authorization"]);
+                    else if (mail.Success && context.Request.HttpMethod == "GET")
+                        answer = ReadMail(data, mail.Groups[1].Value) ? (200, "text/html", "<html><body></body></html>") : NotFound();
+                    else if (path.EndsWith("/cgi-bin/") && context.Request.HttpMethod == "POST")
+                        answer = ReadSpace(data, body);
                     else
                         answer = OpenNotification(data, context.Request.Url.PathAndQuery);
                 }
@@ -89,6 +94,24 @@ namespace ObtaviaServer
                 return NotFound();
             readKeys.Add(leaf.Key);
             return (200, "text/html", "<html><body>" + WebUtility.HtmlEncode((string)leaf.Item["title"]) + "</body></html>");
+        }
+
+        // unread mails with that id are read; false where there is none
+        bool ReadMail(JsonNode data, string id)
+        {
+            var mails = Notifications(data).Where(n => n.Module == "mail" && Regex.IsMatch(Text(n.Item["url"]), "message/" + Regex.Escape(id) + "(\\D|$)")).ToList();
+            mails.ForEach(n => readKeys.Add(n.Key));
+            return mails.Count > 0;
+        }
+
+        // a space page as the browser posts it ("index.csp?sid=1#cmt5") reads that space's notifications, or that one comment
+        (int, string, string) ReadSpace(JsonNode data, string body)
+        {
+            var page = Regex.Match(body, "sid=(\\d+)(#cmt(\\d+))?");
+            var comment = page.Groups[3].Success ? "&cmtId=" + page.Groups[3].Value : "";
+            foreach (var n in Notifications(data).Where(n => n.Module.StartsWith("space") && Regex.IsMatch(Text(n.Item["url"]), "[?&]sid=" + page.Groups[1].Value + "(\\D.*)?" + Regex.Escape(comment) + "(\\D|$)")).ToList())
+                readKeys.Add(n.Key);
+            return (200, "text/html", "<html><body></body></html>");
         }
 
         #region data

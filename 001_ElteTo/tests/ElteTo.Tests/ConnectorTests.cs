@@ -158,6 +158,21 @@ namespace ElteTo.Tests
             var external = added.Single(n => n.ModuleID == "EXT");
             Assert.True(connector.NotificationCanConfirm(external));
             Assert.False(server.Connect(ObtaviaAPITypes.REST, ObtaviaServiceTypes.Garoon).NotificationCanConfirm(external));
+
+            // Garoon reads mail through its mail page and a space comment by posting the space's page
+            using var garoonServer = new StandIn();
+            garoonServer.Data["notifications"]["space"][0]["items"].AsArray()
+                .Add(new JsonObject { ["id"] = "6", ["version"] = "1", ["title"] = "New comment", ["receivedAt"] = DateTime.Today.AddDays(-1).ToString("s"), ["url"] = "/o/space/thread.csp?sid=1&cmtId=6" });
+            garoonServer.Save();
+            var garoon = garoonServer.Connect(ObtaviaAPITypes.REST, ObtaviaServiceTypes.Garoon);
+            await garoon.Login();
+            var garoonAdded = (await garoon.RequestNotification())[VersionOperation.Add].ToList();
+
+            Assert.True(await garoon.RequestNotificationAsRead(garoonAdded.Single(n => n.ModuleID == "MAIL")));
+            Assert.True(await garoon.RequestNotificationAsRead(garoonAdded.Single(n => n.ItemID == "5")));
+            var garoonSecond = await garoon.RequestNotification(garoonAdded);
+
+            Assert.Equal(new[] { "MAIL/3", "SPAC/5" }, garoonSecond[VersionOperation.Remove].Select(n => n.ModuleID + "/" + n.ItemID).OrderBy(k => k));
         }
 
         [Fact]
