@@ -1,7 +1,6 @@
 // Stand-in for an Obtavia groupware server: the REST API, as ObtaviaRestConnector and the REST services ask for it.
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 
 namespace ObtaviaServer
 {
