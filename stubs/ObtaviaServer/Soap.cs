@@ -1,6 +1,7 @@
 // Stand-in for an Obtavia groupware server: the SOAP API, as ObtaviaSoapConnector, SoapScheduleService and
 // SoapNotificationsService ask for it (login user, schedule, notifications).
 using System.Text.Json.Nodes;
+using System.Web;
 using System.Xml.Linq;
 
 namespace ObtaviaServer
@@ -14,16 +15,16 @@ namespace ObtaviaServer
 
         (int, string, string) Soap(JsonNode data, string method, string body)
         {
-            // ObtaviaSoapConnector posts "data=" followed by the envelope, unescaped
-            var request = XElement.Parse(body.StartsWith("data=") ? body.Substring(5) : body);
+            // ObtaviaSoapConnector posts the envelope as the form field "data"
+            var request = XElement.Parse(HttpUtility.ParseQueryString(body)["data"] ?? body);
             var login = request.Descendants().First(e => e.Name.LocalName == "LoginUser");
             var user = User(data, Local(login, "Name")?.Value, Local(login, "Password")?.Value);
             if (user == null)
                 return Answer(500, new XElement(Envelope + "Fault",
-                    new XElement(Envelope + "faultcode", "soap:Client"),
-                    new XElement(Envelope + "faultstring", "Authentication failed"),
-                    new XElement(Envelope + "detail",
-                        new XElement(Envelope + "code", "AUTH"),
+                    new XElement("faultcode", "soap:Client"),
+                    new XElement("faultstring", "Authentication failed"),
+                    new XElement("detail",
+                        new XElement("code", "AUTH"),
                         new XElement(Envelope + "Auth",
                             new XElement("ResponseCode", "AUTH_FAILED"),
                             new XElement("ResponseMessage", "The user name or password is wrong.")))));

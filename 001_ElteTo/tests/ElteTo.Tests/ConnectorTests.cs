@@ -33,6 +33,17 @@ namespace ElteTo.Tests
             Assert.False(await refused.Login());
             Assert.False(refused.IsLogin);
             Assert.Empty(server.Errors);
+
+            // the envelope is sent form-encoded: a password with + and & reaches the server whole
+            server.Data["users"][1]["password"] = "suzuki+pass&1";
+            server.Save();
+            Assert.True(await server.Connect(ObtaviaAPITypes.SOAP, user: "suzuki", password: "suzuki+pass&1").Login());
+
+            var changed = new System.Collections.Generic.List<string>();
+            connector.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            connector.Logout();
+            Assert.False(connector.IsLogin);
+            Assert.Contains("IsLogin", changed);
         }
 
         [Fact]
@@ -51,8 +62,10 @@ namespace ElteTo.Tests
             var holiday = added.Single(e => e.ItemID == "102");
             Assert.True(holiday.AllDay);
             Assert.Equal(DateTime.Today.AddDays(3).AddMilliseconds(-1), holiday.End);
-            var standUps = added.Where(e => e.ItemID == "103" && e.IsRepeatChild).Select(e => e.Start).ToArray();
-            Assert.Equal(new[] { 0, 2, 3 }.Select(d => DateTime.Today.AddDays(d).AddHours(9)), standUps);
+            var standUps = added.Where(e => e.ItemID == "103" && e.IsRepeatChild).ToArray();
+            Assert.Equal(new[] { 0, 2, 3 }.Select(d => DateTime.Today.AddDays(d).AddHours(9)), standUps.Select(e => e.Start));
+            standUps[0].UserIDs.Add("2");
+            Assert.Equal(new[] { "1" }, standUps[1].UserIDs);
             Assert.DoesNotContain(added, e => e.ItemID == "104");
 
             Events(server)[0]["version"] = "2";
@@ -101,8 +114,11 @@ namespace ElteTo.Tests
             var refused = server.Connect(ObtaviaAPITypes.REST, password: "wrong");
             Assert.False(await refused.Login());
             Assert.True(refused.IsAuthFailed);
+            var changed = new System.Collections.Generic.List<string>();
+            connector.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
             connector.Logout();
             Assert.False(connector.IsLogin);
+            Assert.Contains("IsLogin", changed);
         }
 
         [Fact]
@@ -123,7 +139,7 @@ namespace ElteTo.Tests
             server.Save();
             var second = await connector.RequestSchedule(From, To, first[VersionOperation.Add].ToList());
 
-            Assert.Equal("Meeting moved", second[VersionOperation.Modify].Select(e => e.Plan).Distinct().Single());
+            Assert.Equal("Meeting moved", second[VersionOperation.Modify].Single().Plan);
             Assert.Equal("102", second[VersionOperation.Remove].Single().ItemID);
         }
 
@@ -139,6 +155,12 @@ namespace ElteTo.Tests
             Assert.Equal(new[] { "EXT/7", "GMAIL/4", "MAIL/3", "MESG/1", "SPAC/5" }, added.Select(n => n.ModuleID + "/" + n.ItemID).OrderBy(k => k));
             Assert.Equal("Office move: New comment", added.Single(n => n.ModuleID == "SPAC").Subject);
             Assert.Equal(server.Address + "/o/message/1", added.Single(n => n.ModuleID == "MESG").SubjectUrl);
+
+            server.Data["notifications"]["message"][0]["title"] = "Lunch moved";
+            server.Save();
+            var second = await connector.RequestNotification(added);
+            Assert.Equal("Lunch moved", second[VersionOperation.Modify].Single().Subject);
+            Assert.Empty(second[VersionOperation.Add]);
         }
 
         [Fact]

@@ -80,8 +80,8 @@ namespace ElteTo.Tests
                 new JsonObject { ["id"] = 102, ["version"] = "1", ["plan"] = "Holiday", ["description"] = "", ["allDay"] = true, ["start"] = Day(2), ["end"] = Day(2),
                     ["users"] = new JsonArray(1) },
                 new JsonObject { ["id"] = 103, ["version"] = "1", ["plan"] = "Stand-up", ["description"] = "", ["users"] = new JsonArray(1),
-                    ["recurrence"] = new JsonObject { ["type"] = "day", ["from"] = Day(0), ["until"] = Day(3), ["start"] = "09:00:00", ["end"] = "09:15:00" },
-                    ["exceptions"] = new JsonArray(Day(1)) },
+                    ["recurrence"] = new JsonObject { ["type"] = "day", ["from"] = Day(-1), ["until"] = Day(3), ["start"] = "09:00:00", ["end"] = "09:15:00" },
+                    ["exceptions"] = new JsonArray(Day(-1), Day(1)) },
                 new JsonObject { ["id"] = 104, ["version"] = "1", ["plan"] = "Visit", ["description"] = "", ["start"] = At(1, 14), ["end"] = At(1, 15),
                     ["users"] = new JsonArray(2) }),
             ["notifications"] = new JsonObject

@@ -32,6 +32,9 @@ namespace ElteTo.Tests
             Assert.Equal(new[] { 8 }, Days(requested.ContainWeekOfMonthDates(whole, 1, (int)DayOfWeek.Tuesday)));
             Assert.Equal(new[] { 29 }, Days(requested.ContainWeekOfMonthDates(whole, 4, (int)DayOfWeek.Tuesday)));
             Assert.Empty(requested.ContainDailyDates(new DateRange(new DateTime(2027, 1, 5), new DateTime(2027, 2, 1))));
+            // 2027-01-01 falls in the last ISO week of 2026: its month still starts with week 0
+            Assert.Equal(new[] { 5 }, Days(new DateRange(new DateTime(2027, 1, 1), new DateTime(2027, 1, 31)).ContainWeekOfMonthDates(whole, 1, (int)DayOfWeek.Tuesday)));
+            Assert.Equal(new[] { 29, 30, 1, 2, 3, 4, 5 }, Days(Dec(1).ThisWeekDates()));
         }
 
         [Fact]
@@ -57,6 +60,12 @@ namespace ElteTo.Tests
             Assert.False(fault.Succeeded);
             Assert.Equal("AUTH_001", fault.ResponseCode);
             Assert.Equal("Response Code >AUTH_001< Message >Wrong password", fault.ErrorMessage);
+
+            // a standard fault: unqualified faultstring and detail
+            var pageFault = new SoapServiceResult(HttpStatusCode.InternalServerError,
+                "<?xml version=\"1.0\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><soap:Fault><faultcode>soap:Client</faultcode>" +
+                "<faultstring>Page Not Found</faultstring><detail><getErrorRes><code>1</code><message>No such mode</message></getErrorRes></detail></soap:Fault></soap:Body></soap:Envelope>");
+            Assert.Equal(("1", "Page Not Found"), (pageFault.ResponseCode, pageFault.ErrorMessage));
 
             var error = new SoapServiceResult(HttpStatusCode.ServiceUnavailable, "busy");
             Assert.False(error.Succeeded);

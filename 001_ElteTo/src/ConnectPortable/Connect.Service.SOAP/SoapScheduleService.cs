@@ -250,7 +250,7 @@ namespace ElteTo.Service.SOAPConnector
 						sEvent.ExclusiveDates = exceptionDateList
 							.Descendants(ns + ScheduleQueries.RepeatExceptoionDate)
 							.Select(x => DateTimeExt.ParseXSDDate(x.FirstAttributeValue(ScheduleQueries.Begin)))
-							.Where(d => d >= DateTime.Now.Date)
+							.Where(d => d >= requestedRange.From)
 							.ToList();
 					}
 					XElement memberList = s.FirstElement(ns + ScheduleQueries.MemberList);

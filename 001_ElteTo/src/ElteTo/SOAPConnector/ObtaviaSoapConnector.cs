@@ -169,7 +169,7 @@ namespace ElteTo.Service.SOAPConnector
                 client.DefaultRequestHeaders.Authorization = authorizationHeader;
             }
 
-            var soapXmlString = "data=" + templateDoc.ToString();    // 発信するSoapのパラメータ文字列
+            var soapXmlString = "data=" + WebUtility.UrlEncode(templateDoc.ToString());    // 発信するSoapのパラメータ文字列
 
             var requestContent = new StringContent(soapXmlString, UTF8Encoding.UTF8, "application/x-www-form-urlencoded");
             requestContent.Headers.ContentType.Parameters.Add(new System.Net.Http.Headers.NameValueHeaderValue("charset", "\"" + service + "\""));
@@ -275,6 +275,7 @@ namespace ElteTo.Service.SOAPConnector
             }
 
             LoginUserID = string.Empty;
+            NotifyPropertyChanged("IsLogin"); // ログイン状態を通知
         }
 
         /// <summary>

@@ -182,6 +182,7 @@ namespace ElteTo.Service.RESTConnector
         public void Logout()
         {
             LoginUserID = string.Empty;
+            NotifyPropertyChanged("IsLogin"); // ログイン状態を通知
         }
 
         /// <summary>

@@ -57,8 +57,8 @@ namespace ElteTo.Extension
         public static int GetWeekOfMonth(this DateTime datetime)
         {
             var ci = CultureInfo.CurrentCulture;
-            var currentWeek = ci.Calendar.GetWeekOfYear(datetime, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-            var firstWeekOfMonth = ci.Calendar.GetWeekOfYear(new DateTime(datetime.Year, datetime.Month, 1), CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+            var currentWeek = ci.Calendar.GetWeekOfYear(datetime, CalendarWeekRule.FirstDay, DayOfWeek.Monday);
+            var firstWeekOfMonth = ci.Calendar.GetWeekOfYear(new DateTime(datetime.Year, datetime.Month, 1), CalendarWeekRule.FirstDay, DayOfWeek.Monday);
             return currentWeek - firstWeekOfMonth;
         }
 
@@ -166,8 +166,8 @@ namespace ElteTo.Extension
 
         public static IEnumerable<DateTime> ThisWeekDates(this DateTime datetime, int offsetOfWeekHead = 0)
         {
-            for (var weekDay = DateTimeExt.FirstDayOfWeek(DateTime.Now, offsetOfWeekHead);
-                weekDay <= DateTimeExt.LastDayOfWeek(DateTime.Now, offsetOfWeekHead);
+            for (var weekDay = DateTimeExt.FirstDayOfWeek(datetime, offsetOfWeekHead);
+                weekDay <= DateTimeExt.LastDayOfWeek(datetime, offsetOfWeekHead);
                 weekDay = weekDay.AddDays(1))
             {
                 yield return weekDay;

@@ -138,21 +138,21 @@ namespace ElteTo.Service.SOAPConnector
                 errorInfo = "[URL]" + this.RequestUrl + Environment.NewLine + errorInfo;
             }
 
-            var detail = fault.Descendants(soap + "detail").FirstOrDefault();
+            var detail = fault.Descendants("detail").FirstOrDefault();
             var responseCode = string.Empty;
             var faultMessage = string.Empty;
             var errorMessage = string.Empty;
 
             if (detail != null)
             {
-                responseCode = detail.FirstOrDefaultElementValue(soap + "code", string.Empty);
+                responseCode = detail.Descendants("code").Select(c => c.Value).FirstOrDefault() ?? string.Empty;
             }
 
             // faultstringポジションにエラーが出力されるパターン
-            var faultStr = fault.Descendants(soap + "faultstring").FirstOrDefault();
+            var faultStr = fault.Descendants("faultstring").FirstOrDefault();
             if (faultStr != null)
             {
-                faultMessage = faultStr.FirstOrDefaultElementValue(soap + "faultstring", string.Empty);
+                faultMessage = faultStr.Value;
                 this.ErrorMessage = faultMessage;
             }
 

@@ -76,7 +76,7 @@ namespace ElteTo.Service.RESTConnector
                         return e;
                      }).ToArray();
                 var sameList = oldItems.Except( addList, new NotificationItemComparer());
-                var newList = results.Except(sameList, new NotificationItemComparer());
+                var newList = results.Except(sameList, new NotificationItemComparer()).Except(addList, new NotificationItemComparer());
 
                 ElteTo.RevokeError(Connector, "GetBulletinJson".GetHashCode().ToString());
 

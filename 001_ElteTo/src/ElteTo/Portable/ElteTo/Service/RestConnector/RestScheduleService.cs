@@ -62,7 +62,7 @@ namespace ElteTo.Service.RESTConnector
 				var removeItems = lastItems.Except(items, new ScheduleEventComparer()).Select(e => { e.Operation = VersionOperation.Remove; return e; });
 				var modyItems = items.Intersect(lastItems, new ScheduleEventUpdateComparer()).Select(e => { e.Operation = VersionOperation.Modify; return e; }).ToArray();
 				var unmodifiedItems = lastItems.Except(modyItems, new ScheduleEventComparer()).ToArray();
-				var addItems = items.Except(unmodifiedItems, new ScheduleEventComparer()).ToArray();
+				var addItems = items.Except(unmodifiedItems, new ScheduleEventComparer()).Except(modyItems, new ScheduleEventComparer()).ToArray();
 				ElteTo.RevokeError(Connector, Resources.UrlScheduleDecodePath.GetHashCode().ToString());
 				var scheduleItems = addItems.Concat(removeItems).Concat(modyItems).ToArray();
 				var lookup = scheduleItems.ToLookup(e => e.Operation);

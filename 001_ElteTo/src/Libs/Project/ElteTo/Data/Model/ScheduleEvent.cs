@@ -280,9 +280,9 @@ namespace ElteTo.Model
                 Plan = this.Plan,
                 Detail = this.Detail,
                 Description = this.Description,
-                UserIDs = this.UserIDs,
-                OrganizaitonIDs = this.OrganizaitonIDs,
-                FacilityIDs = this.FacilityIDs,
+                UserIDs = new List<string>(this.UserIDs),
+                OrganizaitonIDs = new List<string>(this.OrganizaitonIDs),
+                FacilityIDs = new List<string>(this.FacilityIDs),
                 RepeatType = this.RepeatType,
                 RepeatStartDate = this.RepeatStartDate,
                 RepeatEndDate = this.RepeatEndDate,
@@ -290,7 +290,7 @@ namespace ElteTo.Model
                 RepeatEndTime = this.RepeatEndTime,
                 RepeatDayOfMonth = this.RepeatDayOfMonth,
                 RepeatDayOfWeek = this.RepeatDayOfWeek,
-                ExclusiveDates = this.ExclusiveDates,
+                ExclusiveDates = new List<DateTime>(this.ExclusiveDates),
                 IsVisible = this.IsVisible,
             };
             return item;
