@@ -4,6 +4,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using MelneRia;
 using MelneRia.Models;
+using MelneRia.Utils;
 using MelneRia.ViewModels;
 using MelneRia.Views;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -25,6 +26,7 @@ namespace MelneRia
         // WPFの型のインスタンスフィールドを持つクラスは Mono で読み込めないため、ウィンドウは object で持つ
         private object window;
         private IntPtr windowHandle;
+        private InstallManager manager;
 
         /// <summary>
         /// 表示ありの実行のインストーラーウィンドウ
@@ -37,7 +39,7 @@ namespace MelneRia
         protected override void Run()
         {
             Dispatcher = Dispatcher.CurrentDispatcher;
-            var manager = new InstallManager(this);
+            manager = new InstallManager(this);
 
             Engine.Detect();
             if (Command.Display == Display.Full || Command.Display == Display.Passive)
@@ -64,7 +66,20 @@ namespace MelneRia
         protected override void OnPlanComplete(PlanCompleteEventArgs args)
         {
             base.OnPlanComplete(args);
-            Engine.Apply(windowHandle);
+            if (Hresult.Succeeded(args.Status))
+            {
+                Engine.Apply(windowHandle);
+            }
+            else
+            {
+                // 計画に失敗したら適用せず、失敗として終える
+                manager.Result = args.Status;
+                manager.ViewState = ViewStates.Failed;
+                if (Command.Display != Display.Full)
+                {
+                    Dispatcher.InvokeShutdown();
+                }
+            }
         }
     }
 }

@@ -20,11 +20,15 @@ namespace MelneRia.Tests
         static long Version(int major, int minor, int build) => ((long)major << 48) | ((long)minor << 32) | ((long)build << 16);
 
         [Fact]
-        public void PlanningCompleteApplies()
+        public void PlanningCompleteAppliesOnlyASucceededPlan()
         {
             var burn = Burn.Load(Display.Full, LaunchAction.Install);
             burn.PlanComplete();
             Assert.Equal(new[] { "Apply" }, burn.Calls);
+
+            var failed = Burn.Load(Display.None, LaunchAction.Install, startup: true, planStatus: InstallFailure);
+            Assert.True(failed.WaitForQuit(TimeSpan.FromSeconds(30)));
+            Assert.Equal(new[] { "Detect", "Plan Install", "Quit " + InstallFailure }, failed.Calls);
         }
 
         [Fact]
@@ -83,6 +87,18 @@ namespace MelneRia.Tests
             Assert.Equal("https://obtavia.example/login", burn.Value("HKCU", Settings, "URL"));
             Assert.Equal("C:/Program Files/updater.exe", burn.Value("HKCU", Settings + @"\Obtavia_NewDesktop_Shared_2", "Updater"));
             Assert.Null(burn.Value("HKCU", Settings, "Obtavia_NewDesktop_Shared_2Updater"));
+        }
+
+        [Fact]
+        public void ApplyTakesThePolicyArgumentAndAnArgumentNamedAfterASharedProcess()
+        {
+            var burn = Burn.Load(Display.Full, LaunchAction.Install, "\"/policy true\" \"Updater=C:/Program Files/updater.exe\"");
+
+            burn.Detect(PackageState.Absent);
+            burn.PlanAndApply(0);
+
+            Assert.True(burn.SkipsEula);
+            Assert.Equal("C:/Program Files/updater.exe", burn.Value("HKCU", Settings, "Updater"));
         }
 
         [Fact]

@@ -25,19 +25,21 @@ namespace MelneRia.Tests
         InstallManager manager;
         IBootstrapperApplication ba;
         bool started;
+        int planStatus;
 
-        public static Burn Load(Display display, LaunchAction action, string commandLine = "", bool startup = false)
+        public static Burn Load(Display display, LaunchAction action, string commandLine = "", bool startup = false, int planStatus = 0)
         {
             // the BA's folder (CodeBase: where the tests were built, even when the runner shadow-copies them)
             var dir = Path.GetDirectoryName(new Uri(typeof(Burn).Assembly.CodeBase).LocalPath);
             var domain = AppDomain.CreateDomain("Burn", null, new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, "BootstrapperCore.config") });
             var burn = (Burn)domain.CreateInstanceAndUnwrap(typeof(Burn).Assembly.FullName, typeof(Burn).FullName);
-            burn.Start(display, action, commandLine, startup);
+            burn.Start(display, action, commandLine, startup, planStatus);
             return burn;
         }
 
-        public void Start(Display display, LaunchAction action, string commandLine, bool startup)
+        public void Start(Display display, LaunchAction action, string commandLine, bool startup, int planStatus)
         {
+            this.planStatus = planStatus;
             // Burn fills the command natively
             object boxed = new Command();
             foreach (var field in new[] { ("display", (object)display), ("action", action), ("wzCommandLine", commandLine) })
@@ -81,7 +83,7 @@ namespace MelneRia.Tests
             ba.OnPlanBegin(1);
             ba.OnPlanPackageBegin(Package, ref requested);
             ba.OnPlanPackageComplete(Package, 0, PackageState.Absent, requested, ActionState.Install, ActionState.Uninstall);
-            ba.OnPlanComplete(0);
+            ba.OnPlanComplete(planStatus);
         }
 
         void ApplyPhase(int status)
@@ -102,10 +104,11 @@ namespace MelneRia.Tests
         #endregion
 
         // answers an engine call from a thread of Burn's own, once the BA was started
+        // (Mono's Dispatcher sees InvokeShutdown only when its queue wakes)
         void Answer(Action callbacks)
         {
             if (started)
-                new Thread(() => callbacks()).Start();
+                new Thread(() => { callbacks(); BootstrapperApp.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { })); }).Start();
         }
 
         public bool WaitForQuit(TimeSpan limit) => quit.Wait(limit);
@@ -113,6 +116,7 @@ namespace MelneRia.Tests
         public string Variable(string name) => variables.TryGetValue(name, out var value) ? value : null;
         public InstallMode Mode => manager.Mode;
         public int Result => manager.Result;
+        public bool SkipsEula => manager.IsSkipEULA;
         public void Cancel() => manager.IsCancelled = true;
 
         static RegistryKey Hive(string hive) => hive == "HKLM" ? Registry.LocalMachine : Registry.CurrentUser;
@@ -159,8 +163,7 @@ namespace MelneRia.Tests
         public void Apply(IntPtr hwndParent)
         {
             calls.Add("Apply");
-            // Mono's Dispatcher sees InvokeShutdown only when its queue wakes
-            Answer(() => { ApplyPhase(0); BootstrapperApp.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { })); });
+            Answer(() => ApplyPhase(0));
         }
 
         public void Quit(int dwExitCode) { calls.Add("Quit " + dwExitCode); quit.Set(); }

@@ -383,14 +383,14 @@ namespace MelneRia.Models
                                         }
                                         return matched;
                                     }) ?? installParamRegistryKey;
-                                if (runningProcessRegKey == installParamRegistryKey && ObtaviaSharedRunningProcessNames.Any((p) => argumentName.ToLower() == p.ToLower()))
+                                if (runningProcessRegKey == installParamRegistryKey && ObtaviaSharedRunningProcessNames.Any((p) => argumentName.ToLower() == ("Obtavia_NewDesktop_Shared_" + p).ToLower()))
                                 {
                                     argumentName = argumentName.Substring("Obtavia_NewDesktop_Shared_".Length);
                                 }
                                 runningProcessRegKey.SetValue(argumentName, arr[1], RegistryValueKind.String);
                             }
+                            continue;
                         }
-                        continue;
                     }
                     if (args[i].ToLower() == "/policy true")
                     {
