@@ -72,7 +72,7 @@ namespace ElteTo.Model
         /// <summary>
         /// 通信クラス
         /// </summary>
-        public IElteToor Connector
+        public IObtaviaConnector Connector
         {
             get { return null; }
             set { }

@@ -11,7 +11,7 @@ namespace ElteTo.Model
         /// <summary>
         /// 通知を取得した接続クラス
         /// </summary>
-        public IElteToor Connector { get; set; }
+        public IObtaviaConnector Connector { get; set; }
 
         public string ModuleID { get; set; }
         public string ItemID { get; set; }
@@ -37,7 +37,7 @@ namespace ElteTo.Model
         /// <summary>
         /// 削除通知用に、IDだけを持つ通知を作成する
         /// </summary>
-        public static NotificationItem CreateDummyNotificationItem(IElteToor connector, NotificationItemID id, VersionOperation status)
+        public static NotificationItem CreateDummyNotificationItem(IObtaviaConnector connector, NotificationItemID id, VersionOperation status)
         {
             return new NotificationItem { Connector = connector, ModuleID = id.ModuleID, ItemID = id.ItemID, Status = status };
         }

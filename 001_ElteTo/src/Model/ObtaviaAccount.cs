@@ -50,7 +50,7 @@ namespace ElteTo.Model
         ObtaviaAPITypes APIType{ get; set; }
         ObtaviaAuthTypes AuthType{ get; set; }
         string ServerVersion { get; set; }
-        IElteToor Connector { get; set; }
+        IObtaviaConnector Connector { get; set; }
         DateTime NotificationLastUpdatedAt{ get; set; }
         bool UseBasicAuthentication { get; set; }
         string BasicAuthUsername { get; set; }

@@ -17,17 +17,17 @@ namespace ElteTo.Service
         /// </summary>
         public static event ConnectionTraceEventHandler ConnectionTrace;
 
-        public static void ReportError(IElteToor connector, string code, string caption, string detail, bool isNotifyToUser = true)
+        public static void ReportError(IObtaviaConnector connector, string code, string caption, string detail, bool isNotifyToUser = true)
         {
             ConnectionError?.Invoke(connector, new ConnectionErrorEventArgs(code, caption, detail, isNotifyToUser));
         }
 
-        public static void RevokeError(IElteToor connector, string code)
+        public static void RevokeError(IObtaviaConnector connector, string code)
         {
             ConnectionError?.Invoke(connector, new ConnectionErrorEventArgs(code, true));
         }
 
-        public static void TraceVerbose(IElteToor connector, string message)
+        public static void TraceVerbose(IObtaviaConnector connector, string message)
         {
             ConnectionTrace?.Invoke(connector, new ConnectionTraceEventArgs(message, ConectionTraceLevel.Verbose));
         }

@@ -13,7 +13,7 @@ namespace ElteTo.Service
         /// </summary>
         /// <param name="account">Account whose API type selects the connector.</param>
         /// <returns></returns>
-        public static IElteToor CreateConnector(IObtaviaAccount account)
+        public static IObtaviaConnector CreateConnector(IObtaviaAccount account)
         {
             switch (account.APIType)
             {

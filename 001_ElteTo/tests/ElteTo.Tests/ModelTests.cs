@@ -107,7 +107,7 @@ namespace ElteTo.Tests
             public ObtaviaAPITypes APIType { get; set; }
             public ObtaviaAuthTypes AuthType { get; set; }
             public string ServerVersion { get; set; }
-            public ElteTo.Service.IElteToor Connector { get; set; }
+            public ElteTo.Service.IObtaviaConnector Connector { get; set; }
             public DateTime NotificationLastUpdatedAt { get; set; }
             public bool UseBasicAuthentication { get; set; }
             public string BasicAuthUsername { get; set; }

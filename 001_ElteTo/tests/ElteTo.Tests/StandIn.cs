@@ -22,7 +22,7 @@ namespace ElteTo.Tests
         public string Address { get; }
         public JsonObject Data { get; }
         public List<ConnectionErrorEventArgs> Errors { get; } = new List<ConnectionErrorEventArgs>();
-        readonly List<IElteToor> connectors = new List<IElteToor>();
+        readonly List<IObtaviaConnector> connectors = new List<IObtaviaConnector>();
         readonly ConnectionErrorEventHandler onError;
 
         public StandIn(JsonObject data = null)
@@ -48,7 +48,7 @@ namespace ElteTo.Tests
 
         public void Save() => File.WriteAllText(dataPath, Data.ToJsonString());
 
-        public IElteToor Connect(ObtaviaAPITypes api, ObtaviaServiceTypes service = ObtaviaServiceTypes.Office,
+        public IObtaviaConnector Connect(ObtaviaAPITypes api, ObtaviaServiceTypes service = ObtaviaServiceTypes.Office,
             string user = "sato", string password = "sato-pass", string address = null)
         {
             var connector = ServiceConnectorFactory.CreateConnector(new DummyAccount(address ?? Address, service, api, user, password, ObtaviaAuthTypes.Form, "", ""));

@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 
 namespace ElteTo.Service.RESTConnector
 {
-    public class ObtaviaRestConnector : IElteToor, INotifyPropertyChanged
+    public class ObtaviaRestConnector : IObtaviaConnector, INotifyPropertyChanged
     {
         public const string INQUIRY_OBTAVIA_VERSION_REST_URL = "versionJson";
         private const string LOGIN_REST_URL = "loginJson";

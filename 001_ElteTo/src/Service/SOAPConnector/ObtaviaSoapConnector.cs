@@ -14,7 +14,7 @@ using ElteTo.Util;
 
 namespace ElteTo.Service.SOAPConnector
 {
-    public class ObtaviaSoapConnector : IElteToor, INotifyPropertyChanged
+    public class ObtaviaSoapConnector : IObtaviaConnector, INotifyPropertyChanged
     {
         public SoapScheduleService ScheduleService { get; private set; }
         public SoapNotificationsService NotificationService { get; set; }

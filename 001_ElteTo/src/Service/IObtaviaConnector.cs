@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace ElteTo.Service
 {
-    public interface IElteToor : INotifyPropertyChanged
+    public interface IObtaviaConnector : INotifyPropertyChanged
     {
         IObtaviaAccount Account { get; }
 
