@@ -22,7 +22,7 @@ namespace ElteTo.Model
             if (object.ReferenceEquals(y, null))
                 return false;
 
-            return ((x == y));
+            return x == y;
         }
 
         public int GetHashCode(NotificationItem item)

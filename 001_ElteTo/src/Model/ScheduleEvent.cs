@@ -249,8 +249,7 @@ namespace ElteTo.Model
         /// <returns></returns>
         public static ScheduleEvent CreateDummyEvent()
         {
-            var dummy = new ScheduleEvent() { };
-            return dummy;
+            return new ScheduleEvent();
         }
 
         /// <summary>

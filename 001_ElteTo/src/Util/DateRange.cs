@@ -53,19 +53,19 @@ namespace ElteTo.Util
         
         public static bool operator ==(DateRange r1, DateRange r2)
         {
-            if (((object)r1 == null && (object)r2 == null))
+            if ((object)r1 == null && (object)r2 == null)
                 return true;
-            if (((object)r1 == null || (object)r2 == null))
+            if ((object)r1 == null || (object)r2 == null)
                 return false;
-            if ((r1.From == r2.From))
-                return (r1.To == r2.To);
+            if (r1.From == r2.From)
+                return r1.To == r2.To;
             return false;
         }
 
         
         public static bool operator !=(DateRange r1, DateRange r2)
         {
-            return ((r1 == r2) == false);
+            return !(r1 == r2);
         }
 
         
@@ -121,8 +121,8 @@ namespace ElteTo.Util
         
         public IEnumerable<DateTime> ContainDailyDates(DateRange range)
         {
-            var from = !(range.From == DateTime.MinValue) ? range.From : From;
-            var to = !(range.To == DateTime.MinValue) ? range.To : To;
+            var from = range.From != DateTime.MinValue ? range.From : From;
+            var to = range.To != DateTime.MinValue ? range.To : To;
             return AllDays.Where(d => (d.Date >= from.Date && d.Date <= to.Date));
         }
 
@@ -131,13 +131,13 @@ namespace ElteTo.Util
         {
             get
             {
-                if ((From != DateTime.MinValue))
+                if (From != DateTime.MinValue)
                 {
-                    if ((From != DateTime.MaxValue))
+                    if (From != DateTime.MaxValue)
                     {
-                        if ((To != DateTime.MaxValue))
+                        if (To != DateTime.MaxValue)
                         {
-                            return (To != DateTime.MinValue);
+                            return To != DateTime.MinValue;
                         }
                     }
                 }

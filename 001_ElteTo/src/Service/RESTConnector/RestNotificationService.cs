@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace ElteTo.Service.RESTConnector
@@ -47,7 +46,8 @@ namespace ElteTo.Service.RESTConnector
                     return null;
                 }
 
-                var data = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonNotificationResult>(resultString, settings); results.AddRange(ExtractJsonResults(data.bulletin, "RBOT"));
+                var data = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonNotificationResult>(resultString, settings);
+                results.AddRange(ExtractJsonResults(data.bulletin, "RBOT"));
                 results.AddRange(ExtractJsonResults(data.mail, "MAIL"));
                 results.AddRange(ExtractJsonResults(data.message, "MESG"));
                 results.AddRange(ExtractJsonResults(data.workflow, "WORK"));
@@ -59,7 +59,8 @@ namespace ElteTo.Service.RESTConnector
                 results.AddRange(ExtractJsonResults(data.external, "EXT"));
                 results.AddRange(ExtractJsonResults(data.space, "SPAC"));
                 results.AddRange(ExtractJsonResults(data.space_todo, "SPAC_TODO"));
-                results.AddRange(ExtractJsonResults(data.space_discussion, "SPAC_DISCUSSION")); results.AddRange(ExtractJsonResults(data.project, "PJ"));
+                results.AddRange(ExtractJsonResults(data.space_discussion, "SPAC_DISCUSSION"));
+                results.AddRange(ExtractJsonResults(data.project, "PJ"));
                 results.AddRange(ExtractJsonResults(data.db, "DB"));
                 results.AddRange(ExtractJsonResults(data.groupmail, "GMAIL"));
 
@@ -70,18 +71,18 @@ namespace ElteTo.Service.RESTConnector
                     e.Status = VersionOperation.Remove;
                     return e;
                 });
-                var addList = results.Intersect(oldItems, new NotificationItemUpdateComparer()).Select(e =>
+                var modifyList = results.Intersect(oldItems, new NotificationItemUpdateComparer()).Select(e =>
                     {
                         e.Status = VersionOperation.Modify;
                         return e;
                      }).ToArray();
-                var sameList = oldItems.Except( addList, new NotificationItemComparer());
-                var newList = results.Except(sameList, new NotificationItemComparer()).Except(addList, new NotificationItemComparer());
+                var sameList = oldItems.Except( modifyList, new NotificationItemComparer());
+                var newList = results.Except(sameList, new NotificationItemComparer()).Except(modifyList, new NotificationItemComparer());
 
                 ElteTo.RevokeError(Connector, "GetBulletinJson".GetHashCode().ToString());
 
                 return newList.Concat(removeList)
-                    .Concat(addList).ToArray().ToLookup(e=>e.Status);
+                    .Concat(modifyList).ToArray().ToLookup(e=>e.Status);
             }
             catch (Exception ex)
             {
@@ -124,7 +125,8 @@ namespace ElteTo.Service.RESTConnector
         private NotificationItem ExtractJsonResult(JsonNotification n, string moduleID, string prefix = "")
         {
             var addr = Connector.Account.ServerAddress;
-            var m = Regex.Match(n.url, "^(http[s]?://[^/]+)?"); if (m.Success)
+            var m = Regex.Match(n.url, "^(http[s]?://[^/]+)?");
+            if (m.Success)
             {
                 // アドレスが末尾に同一要素があったら、それを消す（現象代対応）
                 if (addr.EndsWith(m.Groups[1].Value))

@@ -276,8 +276,7 @@ namespace ElteTo.Service.RESTConnector
 				{
 					return true;
 				}
-				var result = x.IsUpdated(y);
-				return !result;
+				return !x.IsUpdated(y);
 			}
 
 			/// <summary>

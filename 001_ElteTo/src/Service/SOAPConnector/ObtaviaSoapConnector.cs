@@ -117,13 +117,13 @@ namespace ElteTo.Service.SOAPConnector
             var soapEnv = templateDoc.Root.GetNamespaceOfPrefix("SOAP-ENV");
 
             // Envelop - ヘッダー
-            var columnHeed = templateDoc.Root.Element(soapEnc + "Header");
-            columnHeed.Element(xsi + "Method").Value = service;
-            columnHeed.Element(ns1 + "create").Element(ns1 + "Created").Value = timestamp;          // タイムスタンプ
-            columnHeed.Element(ns1 + "create").Element(ns1 + "Expires").Value = timestampNonce;    // 有効期限
+            var header = templateDoc.Root.Element(soapEnc + "Header");
+            header.Element(xsi + "Method").Value = service;
+            header.Element(ns1 + "create").Element(ns1 + "Created").Value = timestamp;          // タイムスタンプ
+            header.Element(ns1 + "create").Element(ns1 + "Expires").Value = timestampNonce;    // 有効期限
 
             // Envelop-Header - Login
-            var loginNode = columnHeed.Element(xsd + "Login").Element(xsd + "LoginUser");
+            var loginNode = header.Element(xsd + "Login").Element(xsd + "LoginUser");
             loginNode.Element(xsd + "Name").Value = account.Username;
             loginNode.Element(xsd + "Password").Value = account.Password;
 

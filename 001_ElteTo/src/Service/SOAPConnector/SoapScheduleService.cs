@@ -3,7 +3,6 @@ using ElteTo.Model;
 using ElteTo.Util;
 using static ElteTo.Service.ElteTo;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -51,7 +50,6 @@ namespace ElteTo.Service.SOAPConnector
 
 			List<XElement> events;
 			if (responce.Succeeded) {
-				XNamespace ns = XNamespace.Get(ScheduleQueries.ScheduleNameSpace);
 				IEnumerable<XElement> eventElement = responce.Result.Descendants(ScheduleQueries.ScheduleElement);
 				events = eventElement.ToList();
 			} else {
@@ -89,7 +87,6 @@ namespace ElteTo.Service.SOAPConnector
 
 			List<XElement> events;
 			if (responce.Succeeded) {
-				XNamespace ns = XNamespace.Get(ScheduleQueries.ScheduleNameSpace);
 				IEnumerable<XElement> eventElement = responce.Result.Descendants(ScheduleQueries.Event);
 				events = eventElement.ToList();
 			}
@@ -124,7 +121,6 @@ namespace ElteTo.Service.SOAPConnector
 
 			List<ScheduleEvent> events;
 			if (responce.Succeeded) {
-				XNamespace ns = XNamespace.Get(ScheduleQueries.ScheduleNameSpace);
 				IEnumerable<XElement> eventElement = responce.Result.Descendants(ScheduleQueries.ScheduleElement);
 				events = ParseToScheduleEvent(eventElement).ToList();
 			} else {
@@ -265,10 +261,10 @@ namespace ElteTo.Service.SOAPConnector
 									sEvent.UserIDs.Add(id);
 									break;
 								case ScheduleQueries.Organization:
-									sEvent.OrganizaitonIDs.Add((id));
+									sEvent.OrganizaitonIDs.Add(id);
 									break;
 								case ScheduleQueries.Facility:
-									sEvent.FacilityIDs.Add((id));
+									sEvent.FacilityIDs.Add(id);
 									break;
 								default: break;
 							}
