@@ -582,11 +582,10 @@ namespace MelneRia.Models
         private void UninstallClickOnceVersion()
         {
             var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            var args = new[] { path, "ObtaviaSetup.exe" };
-            var file = Path.Combine(args);
+            var file = Path.Combine(path, "ObtaviaSetup.exe");
             if (File.Exists(file))
             {
-                Bootstrapper.Engine.Log(LogLevel.Standard, string.Format("Uninstall ClickOnce version"));
+                Bootstrapper.Engine.Log(LogLevel.Standard, "Uninstall ClickOnce version");
 
                 var startInfo = new ProcessStartInfo();
                 startInfo.FileName = file;
@@ -604,9 +603,7 @@ namespace MelneRia.Models
             get { return _isCancelled; }
             set
             {
-                bool oldValue = _isCancelled;
-                bool newValue = value;
-                if (oldValue != newValue)
+                if (_isCancelled != value)
                 {
                     _isCancelled = value;
                     NotifyPropertyChanged("IsCancelled");
@@ -619,9 +616,7 @@ namespace MelneRia.Models
             get { return _isRestartRequired; }
             set
             {
-                bool oldValue = _isRestartRequired;
-                bool newValue = value;
-                if (oldValue != newValue)
+                if (_isRestartRequired != value)
                 {
                     _isRestartRequired = value;
                     NotifyPropertyChanged("IsRestartRequired");
@@ -634,9 +629,7 @@ namespace MelneRia.Models
             get { return _mode; }
             set
             {
-                InstallMode oldValue = _mode;
-                InstallMode newValue = value;
-                if (oldValue != newValue)
+                if (_mode != value)
                 {
                     _mode = value;
                     NotifyPropertyChanged("Mode");
@@ -649,9 +642,7 @@ namespace MelneRia.Models
             get { return _viewState; }
             set
             {
-                ViewStates oldValue = _viewState;
-                ViewStates newValue = value;
-                if (oldValue != newValue)
+                if (_viewState != value)
                 {
                     _viewState = value;
                     NotifyPropertyChanged("ViewState");

@@ -1,12 +1,3 @@
-using System.Windows.Threading;
-
-
-using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-
-using Microsoft.Win32;
-
-using MelneRia.ViewModels;
-
 namespace MelneRia.Models
 {
     public enum ViewStates
