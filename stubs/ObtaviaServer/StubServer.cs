@@ -104,14 +104,14 @@ namespace ObtaviaServer
             return mails.Count > 0;
         }
 
-        // a space page as the browser posts it ("index.csp?sid=1#cmt5") reads that space's notifications, or that one comment
+        // a space page as the browser posts it ("index.csp?sid=1#cmt5") reads that space's notifications, or that one comment; not found where none is unread
         (int, string, string) ReadSpace(JsonNode data, string body)
         {
             var page = Regex.Match(body, "sid=(\\d+)(#cmt(\\d+))?");
             var comment = page.Groups[3].Success ? "&cmtId=" + page.Groups[3].Value : "";
-            foreach (var n in Notifications(data).Where(n => n.Module.StartsWith("space") && Regex.IsMatch(Text(n.Item["url"]), "[?&]sid=" + page.Groups[1].Value + "(\\D.*)?" + Regex.Escape(comment) + "(\\D|$)")).ToList())
-                readKeys.Add(n.Key);
-            return (200, "text/html", "<html><body></body></html>");
+            var read = Notifications(data).Where(n => n.Module.StartsWith("space") && Regex.IsMatch(Text(n.Item["url"]), "[?&]sid=" + page.Groups[1].Value + "(\\D.*)?" + Regex.Escape(comment) + "(\\D|$)")).ToList();
+            read.ForEach(n => readKeys.Add(n.Key));
+            return read.Count > 0 ? (200, "text/html", "<html><body></body></html>") : NotFound();
         }
 
         #region data

@@ -64,7 +64,7 @@ namespace ElteTo.Extension
 
         public static bool RoughlyEquals(this DateTime datetime, DateTime target)
         {
-            return Math.Floor((datetime - target).TotalSeconds) == 0;
+            return Math.Abs((datetime - target).TotalSeconds) < 1;
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace ElteTo.Extension
             var startDayOfTheWeek = datetime.FirstDayOfWeek(offsetOfWeekHead);
             var endDayOfTheWeek = datetime.LastDayOfWeek(offsetOfWeekHead);
 
-            if (target >= startDayOfTheWeek && target <= endDayOfTheWeek)
+            if (target >= startDayOfTheWeek && target < endDayOfTheWeek.AddDays(1))
                 return true;
             return false;
         }

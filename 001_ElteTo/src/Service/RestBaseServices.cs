@@ -50,7 +50,7 @@ namespace ElteTo.Service
                 {
                     // サーバからのレスポンスが正しくない
                     ElteTo.ReportError(this.Connector
-                                            , true.ToString().GetHashCode().ToString()
+                                            , ServiceType.ServerVersion.ToString().GetHashCode().ToString()
                                             , Properties.Resources.MessageGeneralNetworkError
                                             ,""
                                             , true);

@@ -147,6 +147,9 @@ namespace ElteTo.Tests
         public async Task RestNotificationSyncFilesWebmailAndPrefixesSubEntries()
         {
             using var server = new StandIn();
+            // a module whose entry fails to convert (no url) is left out, the others come through
+            server.Data["notifications"]["workflow"] = new JsonArray(new JsonObject { ["id"] = "2", ["version"] = "1", ["title"] = "Expense", ["receivedAt"] = DateTime.Today.AddDays(-1).ToString("s") });
+            server.Save();
             var connector = server.Connect(ObtaviaAPITypes.REST);
             await connector.Login();
 
@@ -187,11 +190,15 @@ namespace ElteTo.Tests
                 .Add(new JsonObject { ["id"] = "6", ["version"] = "1", ["title"] = "New comment", ["receivedAt"] = DateTime.Today.AddDays(-1).ToString("s"), ["url"] = "/o/space/thread.csp?sid=1&cmtId=6" });
             garoonServer.Save();
             var garoon = garoonServer.Connect(ObtaviaAPITypes.REST, ObtaviaServiceTypes.Garoon);
+            garoon.UserAgent = "ObtaviaDesktop2";
             await garoon.Login();
             var garoonAdded = (await garoon.RequestNotification())[VersionOperation.Add].ToList();
 
             Assert.True(await garoon.RequestNotificationAsRead(garoonAdded.Single(n => n.ModuleID == "MAIL")));
             Assert.True(await garoon.RequestNotificationAsRead(garoonAdded.Single(n => n.ItemID == "5")));
+            // the server refuses a comment that is read already; the headers stay on their own requests
+            Assert.False(await garoon.RequestNotificationAsRead(garoonAdded.Single(n => n.ItemID == "5")));
+            Assert.Empty(((ObtaviaRestConnector)garoon).HttpClientInstance.DefaultRequestHeaders);
             var garoonSecond = await garoon.RequestNotification(garoonAdded);
 
             Assert.Equal(new[] { "MAIL/3", "SPAC/5" }, garoonSecond[VersionOperation.Remove].Select(n => n.ModuleID + "/" + n.ItemID).OrderBy(k => k));
@@ -235,7 +242,8 @@ namespace ElteTo.Tests
             Assert.Equal("", await rest.RequestBaseVersion());
 
             Assert.Contains(server.Errors, e => e.ErrorCaption == Resources.MessageNetworkNotFound);
-            Assert.Contains(server.Errors, e => e.ErrorCaption == Resources.MessageGeneralNetworkError);
+            Assert.Contains(server.Errors, e => e.ErrorCaption == Resources.MessageGeneralNetworkError
+                && e.ErrorCode == Service.ServiceType.ServerVersion.ToString().GetHashCode().ToString());
             Assert.True(rest.IsNetworkConnectionFailed);
         }
     }

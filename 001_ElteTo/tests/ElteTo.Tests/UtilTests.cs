@@ -35,6 +35,8 @@ namespace ElteTo.Tests
             // 2027-01-01 falls in the last ISO week of 2026: its month still starts with week 0
             Assert.Equal(new[] { 5 }, Days(new DateRange(new DateTime(2027, 1, 1), new DateTime(2027, 1, 31)).ContainWeekOfMonthDates(whole, 1, (int)DayOfWeek.Tuesday)));
             Assert.Equal(new[] { 29, 30, 1, 2, 3, 4, 5 }, Days(Dec(1).ThisWeekDates()));
+            Assert.True(Dec(1).IsThisWeek(Dec(5).AddHours(10)));
+            Assert.True(Dec(1).RoughlyEquals(Dec(1).AddMilliseconds(1)));
         }
 
         [Fact]

@@ -115,7 +115,7 @@ namespace ElteTo.Service.RESTConnector
                         return results; // サブエントリがない場合は、一つだけ
                     }
                     return n.items.Select(i => ExtractJsonResult(i, moduleID, n.name + ": "));
-                });
+                }).ToList();
             }
             catch (Exception)
             {
@@ -188,10 +188,11 @@ namespace ElteTo.Service.RESTConnector
         {
             var url = item.SubjectUrl;
             var param = String.Empty;
+            var request = new HttpRequestMessage();
             // 何もできない場合もあるので、その場合は普通にURLを開く
             if (!String.IsNullOrWhiteSpace(Connector.UserAgent))
             {
-                Connector.HttpClientInstance.DefaultRequestHeaders.Add("User-Agent", Connector.UserAgent);
+                request.Headers.Add("User-Agent", Connector.UserAgent);
             }
 
             if (item.ModuleID == "MAIL")
@@ -231,17 +232,22 @@ namespace ElteTo.Service.RESTConnector
 
             try
             {
+                request.RequestUri = new Uri(url);
                 // 掲示板はPOSTで既読にする
                 if (!String.IsNullOrWhiteSpace(param))
                 {
-                    Connector.HttpClientInstance.DefaultRequestHeaders.Add("X-Requested-With", "XMLHttpRequest");
-                    var paramContent = new StringContent(param, System.Text.Encoding.UTF8, "application/json");
-                    await Connector.HttpClientInstance.PostAsync(url, paramContent);
+                    request.Method = HttpMethod.Post;
+                    request.Headers.Add("X-Requested-With", "XMLHttpRequest");
+                    request.Content = new StringContent(param, System.Text.Encoding.UTF8, "application/json");
                 }
                 else
                 {
                     // 無いときは、GETで行う
-                    await Connector.HttpClientInstance.GetStringAsync(url);
+                    request.Method = HttpMethod.Get;
+                }
+                using (var response = await Connector.HttpClientInstance.SendAsync(request))
+                {
+                    response.EnsureSuccessStatusCode();
                 }
                 return true;
             }

@@ -196,6 +196,10 @@ namespace ElteTo.Service.SOAPConnector
             {
                 return new SoapServiceResult(HttpStatusCode.BadRequest, "", apiEndpoint, parameters.ToString());
             }
+            finally
+            {
+                client.Dispose();
+            }
         }
         #endregion
 
