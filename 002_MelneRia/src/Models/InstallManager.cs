@@ -162,8 +162,10 @@ namespace MelneRia.Models
                 // RunOnce をレジストリに設定しておけばOSが次回起動時に自動で起動してくれる
                 if (e.Restart == ApplyRestart.RestartRequired || e.Restart == ApplyRestart.RestartInitiated)
                 {
-                    RegistryKey localKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\RunOnce", true);
-                    localKey.SetValue(TargetPackageId, Process.GetCurrentProcess().MainModule.FileName);
+                    using (RegistryKey localKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\RunOnce", true))
+                    {
+                        localKey.SetValue(TargetPackageId, Process.GetCurrentProcess().MainModule.FileName);
+                    }
                     IsRestartRequired = true;
 
                     ViewState = ViewStates.Completed;
